@@ -37,6 +37,8 @@ public class FormTests
         Process("ln", "-s /dev/null /dev/ttyACM6");
         try
         {
+            // Mono's WinForms can run the USB event's refresh inside this one: let that pass first
+            System.Threading.Thread.Sleep(2500);
             p.Handle("cbCOMport_DropDown");
             Assert.Equal(new[] { Programmer.Port }, p.Ports);
         }

@@ -51,7 +51,7 @@ public sealed class Programmer : IDisposable
         device.WaitForExit(10000);
     }
 
-    public T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(Form);
+    public T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
 
     public T Ui<T>(Func<T> read) => (T)Form.Invoke(read);
 
