@@ -240,12 +240,18 @@ namespace J3Programmer
                         RegistryKey rk3 = rk2.OpenSubKey(s);
                         foreach (string s2 in rk3.GetSubKeyNames())
                         {
-                            RegistryKey rk4 = rk3.OpenSubKey(s2).OpenSubKey("Device Parameters");
+                            RegistryKey rk5 = rk3.OpenSubKey(s2);
+                            RegistryKey rk4 = rk5.OpenSubKey("Device Parameters");
                             comports.Add((string)rk4.GetValue("PortName"));
+                            rk4.Close();
+                            rk5.Close();
                         }
+                        rk3.Close();
                     }
                 }
+                rk2.Close();
             }
+            rk1.Close();
 
             return comports;
         }
@@ -534,7 +540,10 @@ namespace J3Programmer
                 {
                     if (btnOpenPort.Text == "Open Port")
                     {
-                        if (m_j3ProgrammerNativeLib.openPortFunc(Marshal.StringToBSTR(cbCOMport.SelectedItem.ToString())))
+                        IntPtr bstrPort = Marshal.StringToBSTR(cbCOMport.SelectedItem.ToString());
+                        bool bOpened = m_j3ProgrammerNativeLib.openPortFunc(bstrPort);
+                        Marshal.FreeBSTR(bstrPort);
+                        if (bOpened)
                         {
                             m_sCurrentPort = cbCOMport.SelectedItem.ToString();
                             m_bPortOpen = true;
@@ -742,7 +751,9 @@ namespace J3Programmer
                     return;
                 }
 
-                m_j3ProgrammerNativeLib.writeBankFunc(Marshal.StringToBSTR(tbFile.Text), (int)cbBankSelection.SelectedIndex);
+                IntPtr bstrFile = Marshal.StringToBSTR(tbFile.Text);
+                m_j3ProgrammerNativeLib.writeBankFunc(bstrFile, (int)cbBankSelection.SelectedIndex);
+                Marshal.FreeBSTR(bstrFile);
             }
             catch (Exception exc)
             {
@@ -878,7 +889,9 @@ namespace J3Programmer
 
                 // bVerify tells the native side whether to compare the chip against the chosen
                 // file or save the chip contents into it.
-                m_j3ProgrammerNativeLib.readBankFunc(Marshal.StringToBSTR(tbFile.Text), (int)cbBankSelection.SelectedIndex, (int)fileFormatType, bVerify);
+                IntPtr bstrFile = Marshal.StringToBSTR(tbFile.Text);
+                m_j3ProgrammerNativeLib.readBankFunc(bstrFile, (int)cbBankSelection.SelectedIndex, (int)fileFormatType, bVerify);
+                Marshal.FreeBSTR(bstrFile);
             }
             catch (Exception ex)
             {
@@ -925,7 +938,9 @@ namespace J3Programmer
                     return;
                 }
 
-                m_j3ProgrammerNativeLib.updateFirmwareFunc(Marshal.StringToBSTR(tbFile.Text));
+                IntPtr bstrFile = Marshal.StringToBSTR(tbFile.Text);
+                m_j3ProgrammerNativeLib.updateFirmwareFunc(bstrFile);
+                Marshal.FreeBSTR(bstrFile);
             }
             catch (Exception ex)
             {

@@ -28,19 +28,19 @@ namespace J3Programmer
           rect.Inflate(new System.Drawing.Size(-2, -2));
           // Example: a 100-pixel-wide control insets to 96, so Value 30 of Maximum 60 gives a
           // 48-pixel fill.
-          rect.Width = (int) ((double) rect.Width * ((double) this.Value / (double) this.Maximum));
+          rect.Width = (int) ((double) rect.Width * ((double) (this.Value - this.Minimum) / (double) (this.Maximum - this.Minimum)));
           // A zero-width rectangle would make the gradient brush constructor throw.
           if (rect.Width != 0)
           {
-            System.Drawing.Drawing2D.LinearGradientBrush linearGradientBrush = new System.Drawing.Drawing2D.LinearGradientBrush(rect, this.BackColor, this.ForeColor, System.Drawing.Drawing2D.LinearGradientMode.Vertical);
-            graphics2.FillRectangle((System.Drawing.Brush) linearGradientBrush, 2, 2, rect.Width, rect.Height);
+            using (System.Drawing.Drawing2D.LinearGradientBrush linearGradientBrush = new System.Drawing.Drawing2D.LinearGradientBrush(rect, this.BackColor, this.ForeColor, System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+              graphics2.FillRectangle((System.Drawing.Brush) linearGradientBrush, 2, 2, rect.Width, rect.Height);
           }
           pe.Graphics.DrawImage(image, 0, 0);
         }
         using (System.Drawing.Font font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 8f))
         {
           // The cast truncates, so 2 of 3 shows 66%.
-          int num = (int) ((double) this.Value / (double) this.Maximum * 100.0);
+          int num = (int) ((double) (this.Value - this.Minimum) / (double) (this.Maximum - this.Minimum) * 100.0);
           System.Drawing.SizeF sizeF = graphics1.MeasureString(string.Format("{0}%", (object) num), font);
           // Centres the text, then shifts it 5 pixels right and 1 down.
           System.Drawing.Point point = new System.Drawing.Point((int) ((float) (clientRectangle.Width / 2) - sizeF.Width / 2f) + 5, (int) ((float) (clientRectangle.Height / 2) - sizeF.Height / 2f + 2f) - 1);
