@@ -48,8 +48,8 @@ namespace J3Programmer
 
         static private bool m_bPortOpen = false;
 
-        const string PID = "303A";
-        const string VID = "1001";
+        const string VID = "303A";
+        const string PID = "1001";
         /// <summary>
         /// 57344 = 56 * 1024, the "56K" size named in the single-bank file dialogs. Single-bank
         /// writes refuse any file of another size.
@@ -185,7 +185,7 @@ namespace J3Programmer
                 string[] ports = SerialPort.GetPortNames();
 
                 // get the complete list of com ports that match our PID and VID   
-                List<string> comPortMatches = ComPortNames(PID, VID);
+                List<string> comPortMatches = ComPortNames(VID, PID);
 
                 // The registry Enum tree can list devices that are not attached. A port is
                 // therefore shown only when it appears both there and in the current GetPortNames
@@ -219,9 +219,9 @@ namespace J3Programmer
 
         private List<string> ComPortNames(String VID, String PID)
         {
-            // The call above passes PID first and VID second, so the pattern here is
-            // "^VID_303A.PID_1001". The "." matches any one separator character, as in
-            // "VID_303A&PID_1001". The match ignores case and is anchored only at the start.
+            // The pattern here is "^VID_303A.PID_1001". The "." matches any one separator
+            // character, as in "VID_303A&PID_1001". The match ignores case and is anchored only
+            // at the start.
             String pattern = String.Format("^VID_{0}.PID_{1}", VID, PID);
             Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
             List<string> comports = new List<string>();
