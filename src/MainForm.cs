@@ -223,35 +223,35 @@ namespace J3Programmer
             // character, as in "VID_303A&PID_1001". The match ignores case and is anchored only
             // at the start.
             String pattern = String.Format("^VID_{0}.PID_{1}", VID, PID);
-            Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
+            Regex rx = new Regex(pattern, RegexOptions.IgnoreCase);
             List<string> comports = new List<string>();
 
-            RegistryKey rk1 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            RegistryKey enumKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
 
             // The walk is Enum\<bus>\<VID_..PID_..>\<instance>\Device Parameters, and PortName
             // under that key holds a name like "COM3".
-            foreach (string s3 in rk1.GetSubKeyNames())
+            foreach (string bus in enumKey.GetSubKeyNames())
             {
-                RegistryKey rk2 = rk1.OpenSubKey(s3);
-                foreach (string s in rk2.GetSubKeyNames())
+                RegistryKey busKey = enumKey.OpenSubKey(bus);
+                foreach (string device in busKey.GetSubKeyNames())
                 {
-                    if (_rx.Match(s).Success)
+                    if (rx.Match(device).Success)
                     {
-                        RegistryKey rk3 = rk2.OpenSubKey(s);
-                        foreach (string s2 in rk3.GetSubKeyNames())
+                        RegistryKey deviceKey = busKey.OpenSubKey(device);
+                        foreach (string instance in deviceKey.GetSubKeyNames())
                         {
-                            RegistryKey rk5 = rk3.OpenSubKey(s2);
-                            RegistryKey rk4 = rk5.OpenSubKey("Device Parameters");
-                            comports.Add((string)rk4.GetValue("PortName"));
-                            rk4.Close();
-                            rk5.Close();
+                            RegistryKey instanceKey = deviceKey.OpenSubKey(instance);
+                            RegistryKey parametersKey = instanceKey.OpenSubKey("Device Parameters");
+                            comports.Add((string)parametersKey.GetValue("PortName"));
+                            parametersKey.Close();
+                            instanceKey.Close();
                         }
-                        rk3.Close();
+                        deviceKey.Close();
                     }
                 }
-                rk2.Close();
+                busKey.Close();
             }
-            rk1.Close();
+            enumKey.Close();
 
             return comports;
         }
