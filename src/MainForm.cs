@@ -271,7 +271,7 @@ namespace J3Programmer
                 {
                     // Controls listed here keep whatever Enabled state they already have. The
                     // firmware button's state is managed by IsFirmwareUpdateAvailable.
-                    if (ctrl != btnUpdateFirmware && ctrl != tbStatusWindow && ctrl != tbStatusWindow && ctrl != lblStatus && ctrl != tbStatus && ctrl != lblSize && ctrl != tbSizeStatus && ctrl != programVersionLbl && ctrl != fwVersionLBL && ctrl != fwVersionTxt && ctrl != hwVersionLBL && ctrl != hwVersionTxt && ctrl != tbFile)
+                    if (ctrl != btnUpdateFirmware && ctrl != tbStatusWindow && ctrl != lblStatus && ctrl != tbStatus && ctrl != lblSize && ctrl != tbSizeStatus && ctrl != programVersionLbl && ctrl != fwVersionLBL && ctrl != fwVersionTxt && ctrl != hwVersionLBL && ctrl != hwVersionTxt && ctrl != tbFile)
                     {
                         ctrl.Enabled = enabled;
                     }
@@ -680,7 +680,7 @@ namespace J3Programmer
                 // The combo index goes to the native library as is. This means 0 = ALL, 1 = bank
                 // 0, 2 = bank 1, 3 = bank 8 and 4 = bank 9, in the order of BlockSelectionType and
                 // the combo items.
-                m_j3ProgrammerNativeLib.eraseBankFunc((int)cbBankSelection.SelectedIndex);
+                m_j3ProgrammerNativeLib.eraseBankFunc(cbBankSelection.SelectedIndex);
             }
             catch (Exception ex)
             {
@@ -752,7 +752,7 @@ namespace J3Programmer
                 }
 
                 IntPtr bstrFile = Marshal.StringToBSTR(tbFile.Text);
-                m_j3ProgrammerNativeLib.writeBankFunc(bstrFile, (int)cbBankSelection.SelectedIndex);
+                m_j3ProgrammerNativeLib.writeBankFunc(bstrFile, cbBankSelection.SelectedIndex);
                 Marshal.FreeBSTR(bstrFile);
             }
             catch (Exception exc)
@@ -890,7 +890,7 @@ namespace J3Programmer
                 // bVerify tells the native side whether to compare the chip against the chosen
                 // file or save the chip contents into it.
                 IntPtr bstrFile = Marshal.StringToBSTR(tbFile.Text);
-                m_j3ProgrammerNativeLib.readBankFunc(bstrFile, (int)cbBankSelection.SelectedIndex, (int)fileFormatType, bVerify);
+                m_j3ProgrammerNativeLib.readBankFunc(bstrFile, cbBankSelection.SelectedIndex, (int)fileFormatType, bVerify);
                 Marshal.FreeBSTR(bstrFile);
             }
             catch (Exception ex)
