@@ -810,7 +810,7 @@ namespace J3Programmer
                 //Select bank to store bin
                 string saveTitle = string.Empty;
                 string filter = string.Empty;
-                string tbTitle = string.Empty;
+                string verifyTitle = string.Empty;
                 // Every path that reaches readBankFunc overwrites this value with the dialog's
                 // FilterIndex.
                 FileFormatType fileFormatType = FileFormatType.TUNERPRO_0189_256K;
@@ -824,27 +824,27 @@ namespace J3Programmer
                     case (int)BlockSelectionType.ALL:
                         // Dont forget to update the SaveFileDialog_FileOk event if you change the string
                         filter = $"TunerPro 0189-256k(*.bin)|*.bin| Binary Editor 0198-256k(*.bin)|*.bin| Binary Editor 0198-224k(*.bin)|*.bin| Binary Editor 0198-216k(*.bin)|*.bin| PCMFlash/Kess 1809-224k(*.bin)|*.bin| Misc 8109-224k(*.bin)|*.bin";
-                        tbTitle = "Verify All BANKS: Please select the Bin File that contains all BANKS to compare to the J3 Chip BANKS.";
+                        verifyTitle = "Verify All BANKS: Please select the Bin File that contains all BANKS to compare to the J3 Chip BANKS.";
                         saveTitle = "Save All BANKS: Please provide a File name and choose the Save as type.";
                         break;
                     case (int)BlockSelectionType.BLOCK_0:
                         filter = $"Bank 0 56K (*.bin)|*.bin";
-                        tbTitle = "Verify BANK 0: Please select the 56K Bin File to compare to the J3 Chip BANK0.";
+                        verifyTitle = "Verify BANK 0: Please select the 56K Bin File to compare to the J3 Chip BANK0.";
                         saveTitle = "Save Bank 0: Please provide a File name to Save As.";
                         break;
                     case (int)BlockSelectionType.BLOCK_1:
                         filter = $"Bank 1 56K (*.bin)|*.bin";
-                        tbTitle = $"Verify BANK 1: Please select the 56K Bin File to compare to the J3 Chip BANK1.";
+                        verifyTitle = $"Verify BANK 1: Please select the 56K Bin File to compare to the J3 Chip BANK1.";
                         saveTitle = $"Save Bank 1: Please provide a File name to Save As.";
                         break;
                     case (int)BlockSelectionType.BLOCK_8:
                         filter = "Bank 8 56K (*.bin)|*.bin";
-                        tbTitle = $"Verify BANK 8: Please select the 56K Bin File to compare to the J3 Chip BANK8.";
+                        verifyTitle = $"Verify BANK 8: Please select the 56K Bin File to compare to the J3 Chip BANK8.";
                         saveTitle = $"Save Bank 8: Please provide a File name to Save As.";
                         break;
                     case (int)BlockSelectionType.BLOCK_9:
                         filter = $"Bank 9 56K (*.bin)|*.bin";
-                        tbTitle = $"Verify BANK 9: Please select the 56K Bin File to compare to the J3 Chip BANK9.";
+                        verifyTitle = $"Verify BANK 9: Please select the 56K Bin File to compare to the J3 Chip BANK9.";
                         saveTitle = $"Save Bank 9: Please provide a File name to Save As.";
                         break;
                 }
@@ -852,7 +852,7 @@ namespace J3Programmer
                 if (m_bVerify)
                 {
                     OpenFileDialog dlg = new OpenFileDialog();
-                    dlg.Title = tbTitle;
+                    dlg.Title = verifyTitle;
                     // This filter has two entries, so FilterIndex is 1 or 2. Cast to
                     // FileFormatType, that gives TUNERPRO_0189_256K or BINARYEDITOR_0198_256K.
                     dlg.Filter = "Bin files (*.bin)|*.bin| All files (*.*)|*.*";
@@ -870,15 +870,15 @@ namespace J3Programmer
                 }
                 else
                 {
-                    SaveFileDialog dlg1 = new SaveFileDialog();
-                    dlg1.Title = saveTitle;
-                    dlg1.Filter = filter;
+                    SaveFileDialog dlg = new SaveFileDialog();
+                    dlg.Title = saveTitle;
+                    dlg.Filter = filter;
 
-                    if (dlg1.ShowDialog() == DialogResult.OK)
+                    if (dlg.ShowDialog() == DialogResult.OK)
                     {
                         // Each single-bank filter has one entry, so FilterIndex is 1 there.
-                        fileFormatType = (FileFormatType)dlg1.FilterIndex;
-                        tbFile.Text = dlg1.FileName;
+                        fileFormatType = (FileFormatType)dlg.FilterIndex;
+                        tbFile.Text = dlg.FileName;
                     }
                     else
                     {
